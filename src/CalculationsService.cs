@@ -31,7 +31,6 @@ namespace SelraNia.Calculations.Service {
         private object locker = new object();
 
         public CalculationsService() {
-System.Diagnostics.Debugger.Launch();
             Log.GetLog().Debug("CalculationsService ctor start");
             GlobalSettings.IsServer = true;
 
