@@ -15,9 +15,7 @@ namespace SelraNia.Calculations.Service {
     using Shared.Web.Common.Entities.TopSql;
     using SelraNia.Server.Calculations;
     using SelraNia.Server.Calculations.Utilities;
-    using System.Security.Principal;
     using System.ComponentModel;
-    using System.IO.Pipes;
     using System.Timers;
 
     public partial class CalculationsService : ServiceBase {
@@ -106,7 +104,7 @@ namespace SelraNia.Calculations.Service {
                                     // A fresh cache for each entry, so no item data carries over
                                     // from the previous document.
                                     Dictionary<long, Item> tempCache = new Dictionary<long, Item>();
-                                    Item item = Server.Calculations.Utilities.ItemCacheHelper.GetItem(q.DocID, ref tempCache);
+                                    Item item = ItemCacheHelper.GetItem(q.DocID, ref tempCache);
 
                                     if (item.Template != null && item.Template.ID > 0) {
                                         List<long> fields = new List<long>();
